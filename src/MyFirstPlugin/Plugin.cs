@@ -37,7 +37,7 @@ namespace MyFirstPlugin
             LoadTesticularTorsionAssets();
 
             // Register the spell with BlackmagicAPI
-            SpellManager.RegisterSpell(this, typeof(YourSpellData), typeof(YourSpellLogic));
+            BlackMagicManager.RegisterSpell(this, typeof(YourSpellData), typeof(YourSpellLogic));
             
             Logger.LogInfo("Plugin com.dorvivio.testiculartorsion is loaded!");
         }
@@ -106,7 +106,7 @@ namespace MyFirstPlugin
             /// </summary>
             public static Dictionary<PlayerMovement, bool> affectedPlayers = new Dictionary<PlayerMovement, bool>();
 
-            public override void CastSpell(GameObject playerObj, Vector3 spawnPos, Vector3 viewDirectionVector, int castingLevel)
+            public override void CastSpell(GameObject playerObj, PageController page, Vector3 spawnPos, Vector3 viewDirectionVector, int castingLevel)
             {
                 PlayerMovement local_PlayerMovement = playerObj.GetComponent<PlayerMovement>();
                 // Casting does nothing if the caster object has no PlayerMovement.

@@ -138,7 +138,7 @@ namespace TesticularTorsion
             /// Every tagged Player object other than the caster within 15 m takes damage, the slow
             /// and the effects, and a 3D sound plays at its position.
             /// </summary>
-            public override void CastSpell(GameObject playerObj, Vector3 spawnPos, Vector3 viewDirectionVector, int castingLevel)
+            public override void CastSpell(GameObject playerObj, PageController page, Vector3 spawnPos, Vector3 viewDirectionVector, int castingLevel)
             {
                 // Get the PlayerMovement component instead of player number
                 PlayerMovement playerMovement = playerObj.GetComponent<PlayerMovement>();
