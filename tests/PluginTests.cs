@@ -54,10 +54,11 @@ namespace Tests
         [InlineData("MyFirstPlugin.Plugin", SpellType.Page, false)]
         public void StartRegistersTheSpellAndLoadsBothClips(string pluginClass, SpellType spellType, bool hasTextures)
         {
+            TextWriter console = Console.Out;
             StringWriter log = new StringWriter();
             Console.SetOut(log);
             RegisteredSpell spell = Start(pluginClass);
-            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            Console.SetOut(console);
 
             Assert.Contains("Plugin com.dorvivio.testiculartorsion is loaded!", log.ToString());
             Assert.Equal("Testicular Torsion", spell.Data.Name);
@@ -76,6 +77,7 @@ namespace Tests
         public void WithoutBundleOrTexturesTheSpellStillRegistersAndCastsSilently(string pluginClass)
         {
             string[] assets = { "testebundle", Path.Combine("Assets", "testebundle"), "TesticularTorsion_Main.png", "TesticularTorsion_Emission.png" };
+            TextWriter console = Console.Out;
             StringWriter log = new StringWriter();
             RegisteredSpell spell;
             try
@@ -87,7 +89,7 @@ namespace Tests
             }
             finally
             {
-                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+                Console.SetOut(console);
                 foreach (string asset in assets)
                     File.Move(Path.Combine(pluginFolder, asset + ".away"), Path.Combine(pluginFolder, asset));
             }
@@ -159,8 +161,9 @@ namespace Tests
         public void OwnedVictimIsSlowedForSevenSecondsAndHurtWhileItMoves(string pluginClass)
         {
             RegisteredSpell spell = Start(pluginClass);
-            PlayerMovement victim = Program.PlacePlayers(new[] { 5f })[1];
-            Program.Cast(spell, GameObject.FindGameObjectsWithTag("Player")[0]);
+            PlayerMovement[] players = Program.PlacePlayers(new[] { 5f });
+            PlayerMovement victim = players[1];
+            Program.Cast(spell, players[0].gameObject);
             Assert.Equal(-6f, Program.StewSpeedBoost(victim));
 
             // It moves for 3 s, then stands; a tick lands on the cast's frame and then at most every 0.3 s.
