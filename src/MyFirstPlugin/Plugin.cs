@@ -23,8 +23,8 @@ namespace MyFirstPlugin
         /// The bundle is kept loaded for the plugin's lifetime, and the clips are loaded from it
         /// once.
         /// </summary>
-        private static AssetBundle tungstenBallsBundle;
-        public static AudioClip dongSound;
+        private static AssetBundle testicularTorsionBundle;
+        public static AudioClip stretchSound;
         public static AudioClip flashSound;
 
         /// <summary>
@@ -52,19 +52,19 @@ namespace MyFirstPlugin
                 
                 if (File.Exists(assetPath))
                 {
-                    tungstenBallsBundle = AssetBundle.LoadFromFile(assetPath);
+                    testicularTorsionBundle = AssetBundle.LoadFromFile(assetPath);
                     
-                    if (tungstenBallsBundle != null)
+                    if (testicularTorsionBundle != null)
                     {
-                        // Load dong sound
-                        dongSound = tungstenBallsBundle.LoadAsset<AudioClip>("testesStretch");
-                        if (dongSound == null)
+                        // Load stretch sound
+                        stretchSound = testicularTorsionBundle.LoadAsset<AudioClip>("testesStretch");
+                        if (stretchSound == null)
                         {
                             Debug.LogWarning("[TungstenBalls] Could not find 'dong' audio clip in AssetBundle");
                         }
                         
                         // Load flash sound
-                        flashSound = tungstenBallsBundle.LoadAsset<AudioClip>("flashbang");
+                        flashSound = testicularTorsionBundle.LoadAsset<AudioClip>("flashbang");
                         if (flashSound == null)
                         {
                             Debug.LogWarning("[TungstenBalls] Could not find 'flash' audio clip in AssetBundle");
@@ -108,11 +108,11 @@ namespace MyFirstPlugin
 
             public override void CastSpell(GameObject playerObj, PageController page, Vector3 spawnPos, Vector3 viewDirectionVector, int castingLevel)
             {
-                PlayerMovement local_PlayerMovement = playerObj.GetComponent<PlayerMovement>();
+                PlayerMovement casterMovement = playerObj.GetComponent<PlayerMovement>();
                 // Casting does nothing if the caster object has no PlayerMovement.
-                if (local_PlayerMovement == null) return;
+                if (casterMovement == null) return;
 
-                GameObject[] playerTags = GameObject.FindGameObjectsWithTag("Player");
+                GameObject[] playerObjects = GameObject.FindGameObjectsWithTag("Player");
                 Vector3 casterPosition = playerObj.transform.position;
                 Vector3 casterForward = playerObj.transform.forward;
 
@@ -130,7 +130,7 @@ namespace MyFirstPlugin
                     }
                 }
 
-                foreach (GameObject player in playerTags)
+                foreach (GameObject player in playerObjects)
                 {
                     // The caster is excluded by object identity, so only other tagged players can
                     // be hit.
@@ -365,14 +365,14 @@ namespace MyFirstPlugin
             {
                 try
                 {
-                    if (Plugin.dongSound != null)
+                    if (Plugin.stretchSound != null)
                     {
                         // Create a temporary GameObject to play the 3D sound
                         GameObject soundObject = new GameObject("TungstenBallsAudio");
                         soundObject.transform.position = position;
                         
                         AudioSource audioSource = soundObject.AddComponent<AudioSource>();
-                        audioSource.clip = Plugin.dongSound;
+                        audioSource.clip = Plugin.stretchSound;
                         audioSource.volume = 0.8f;
                         audioSource.spatialBlend = 1.0f; // Full 3D sound
                         audioSource.rolloffMode = AudioRolloffMode.Linear;
@@ -384,7 +384,7 @@ namespace MyFirstPlugin
                         audioSource.Play();
                         
                         // Destroy after sound plays
-                        float clipLength = Plugin.dongSound.length;
+                        float clipLength = Plugin.stretchSound.length;
                         // The sound object is destroyed 0.1 s after the clip's length.
                         Destroy(soundObject, clipLength + 0.1f);
                     }
