@@ -122,12 +122,12 @@ namespace TesticularTorsion
                 PlayerMovement casterMovement = playerObj.GetComponent<PlayerMovement>();
                 if (casterMovement == null) return;
                 GameObject[] players = GameObject.FindGameObjectsWithTag("Player");
-                Vector3 rayStart = playerObj.transform.position;
+                Vector3 casterPosition = playerObj.transform.position;
 
                 foreach (GameObject player in players)
                 {
                     if (player == playerObj) continue;
-                    float dist = Vector3.Distance(rayStart, player.transform.position);
+                    float dist = Vector3.Distance(casterPosition, player.transform.position);
                     // The radius is measured from the caster's position, not from spawnPos, and
                     // covers every tagged player object other than the caster, so teammates are
                     // not excluded.
@@ -263,7 +263,7 @@ namespace TesticularTorsion
 
                 UnityEngine.UI.Image image = imageObj.AddComponent<UnityEngine.UI.Image>();
                 // Starts fully transparent so the fade-in ramps up from zero. The loop may stop
-                // short of maxAlpha, so line 239 sets it exactly.
+                // short of maxAlpha, so the line after the loop sets it exactly.
                 image.color = new Color(1f, 1f, 1f, 0f);
 
                 float elapsed = 0f;
