@@ -114,7 +114,6 @@ namespace MyFirstPlugin
 
                 GameObject[] playerObjects = GameObject.FindGameObjectsWithTag("Player");
                 Vector3 casterPosition = playerObj.transform.position;
-                Vector3 casterForward = playerObj.transform.forward;
 
                 // Find our PlayerMovement by matching SteamFriends.GetPersonaName() to playername
                 string localPersonaName = SteamFriends.GetPersonaName();
@@ -384,9 +383,8 @@ namespace MyFirstPlugin
                         audioSource.Play();
                         
                         // Destroy after sound plays
-                        float clipLength = Plugin.stretchSound.length;
                         // The sound object is destroyed 0.1 s after the clip's length.
-                        Destroy(soundObject, clipLength + 0.1f);
+                        Destroy(soundObject, Plugin.stretchSound.length + 0.1f);
                     }
                 }
                 catch (Exception ex)

@@ -151,7 +151,6 @@ namespace TesticularTorsion
                 // Find all players in the scene using direct system approach
                 GameObject[] playerObjects = GameObject.FindGameObjectsWithTag("Player");
                 Vector3 playerPosition = playerObj.transform.position;
-                Vector3 playerDirection = playerObj.transform.forward;
                 
                 // Get player name from current PlayerMovement (matching Archaic Arm logic)
                 string myName = Steamworks.SteamFriends.GetPersonaName();
@@ -443,9 +442,8 @@ namespace TesticularTorsion
                         audioSource.Play();
                         
                         // Destroy the object after the sound finishes playing
-                        float soundLength = Plugin.stretchSound.length;
                         // The object outlives the clip by 0.1 s so the tail is not cut.
-                        UnityEngine.Object.Destroy(audioObj, soundLength + 0.1f);
+                        UnityEngine.Object.Destroy(audioObj, Plugin.stretchSound.length + 0.1f);
                     }
                 }
                 catch (System.Exception ex)

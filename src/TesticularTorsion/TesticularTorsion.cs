@@ -335,8 +335,7 @@ namespace TesticularTorsion
 
                         audioSource.Play();
 
-                        float audioLength = TesticularTorsion.stretchSound.length;
-                        UnityEngine.Object.Destroy(audioObj, audioLength + 0.1f);
+                        UnityEngine.Object.Destroy(audioObj, TesticularTorsion.stretchSound.length + 0.1f);
                     }
                 }
                 catch (System.Exception ex)
