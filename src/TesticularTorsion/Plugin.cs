@@ -9,7 +9,6 @@ using BlackMagicAPI.Interfaces;
 using BlackMagicAPI.Managers;
 using BlackMagicAPI.Helpers;
 using System.Reflection;
-using System.Collections.Generic;
 using BlackMagicAPI.Modules.Spells;
 using BlackMagicAPI.Enums;
 using Steamworks;
