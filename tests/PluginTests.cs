@@ -71,10 +71,10 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("TesticularTorsion.TesticularTorsion")]
-        [InlineData("TesticularTorsion.Plugin")]
-        [InlineData("MyFirstPlugin.Plugin")]
-        public void WithoutBundleOrTexturesTheSpellStillRegistersAndCastsSilently(string pluginClass)
+        [InlineData("TesticularTorsion.TesticularTorsion", true)]
+        [InlineData("TesticularTorsion.Plugin", true)]
+        [InlineData("MyFirstPlugin.Plugin", false)]
+        public void WithoutBundleOrTexturesTheSpellStillRegistersAndCastsSilently(string pluginClass, bool hasTextures)
         {
             string[] assets = { "testebundle", Path.Combine("Assets", "testebundle"), "TesticularTorsion_Main.png", "TesticularTorsion_Emission.png" };
             TextWriter console = Console.Out;
@@ -96,8 +96,9 @@ namespace Tests
 
             Assert.Contains("[Error] [TungstenBalls] AssetBundle file does not exist at path:", log.ToString());
             Assert.Equal("Testicular Torsion", spell.Data.Name);
-            Assert.Null(spell.MainTexture);
-            Assert.Null(spell.EmissionTexture);
+            // Without the files beside the DLL, the textures are BlackMagicAPI's own.
+            Assert.Equal(hasTextures ? 64 : 0, spell.MainTexture?.width ?? 0);
+            Assert.Equal(hasTextures ? 64 : 0, spell.EmissionTexture?.height ?? 0);
             Assert.All(Clips(spell.LogicType.DeclaringType), f => Assert.Null(f.GetValue(null)));
 
             PlayerMovement[] players = Program.PlacePlayers(new[] { 5f });
@@ -191,10 +192,10 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("TesticularTorsion.TesticularTorsion", 0.07f)]
-        [InlineData("TesticularTorsion.Plugin", 7f)]
-        [InlineData("MyFirstPlugin.Plugin", 7f)]
-        public void OwnedVictimSeesTheFlashbangFadeAndHearsIt(string pluginClass, float fadeIn)
+        [InlineData("TesticularTorsion.TesticularTorsion")]
+        [InlineData("TesticularTorsion.Plugin")]
+        [InlineData("MyFirstPlugin.Plugin")]
+        public void OwnedVictimSeesTheFlashbangFadeAndHearsIt(string pluginClass)
         {
             RegisteredSpell spell = Start(pluginClass);
             PlayerMovement[] players = Program.PlacePlayers(new[] { 5f });
@@ -210,7 +211,7 @@ namespace Tests
             Assert.Equal("FlashbangLocalSound", flash.gameObject.name);
 
             // The flash clip is 0.5 s long, so its sound goes 0.6 s after the cast; the overlay peaks at the
-            // end of its fade-in and goes with its image after the 0.1 s hold and the 2 s fade-out.
+            // end of its 0.07 s fade-in and goes with its image after the 0.1 s hold and the 2 s fade-out.
             float peakAt = -1f;
             float soundGoneAt = -1f;
             float overlayGoneAt = -1f;
@@ -224,9 +225,9 @@ namespace Tests
                 if (overlayGoneAt < 0f && Object.FindObjectsByType<Image>(FindObjectsSortMode.None).Length == 0)
                     overlayGoneAt = frame / 60f;
             }
-            Assert.InRange(peakAt, fadeIn, fadeIn + 0.05f);
+            Assert.InRange(peakAt, 0.07f, 0.12f);
             Assert.InRange(soundGoneAt, 0.6f, 0.62f);
-            Assert.InRange(overlayGoneAt, fadeIn + 2.1f, fadeIn + 2.25f);
+            Assert.InRange(overlayGoneAt, 2.17f, 2.32f);
             Assert.Empty(Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None));
         }
     }

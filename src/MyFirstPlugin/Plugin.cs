@@ -183,7 +183,7 @@ namespace MyFirstPlugin
                     targetMovement.StartCoroutine(TesticularTorsionDamageTicks(debuffDuration, targetMovement));
 
                     // Trigger the flashbang effect for the owner only
-                    targetMovement.StartCoroutine(FlashbangEffect(debuffDuration, 0.1f, 2f, 0.8f));
+                    targetMovement.StartCoroutine(FlashbangEffect(0.07f, 0.1f, 2f, 0.8f));
 
                     // Play flash sound locally to the owner only
                     PlayFlashSoundLocally();

@@ -112,7 +112,7 @@ namespace TesticularTorsion
                     return Utils.LoadTextureFromDisk(itemMainPath);
 
                 // This is used when no texture file sits beside the DLL.
-                return Utils.LoadTextureFromResources(Assembly.GetExecutingAssembly(), "BlackMagicAPI.Resources.Items.Item_Main.png");
+                return Utils.LoadTextureFromResources(typeof(Utils).Assembly, "BlackMagicAPI.Resources.Items.Item_Main.png");
             }
 
             public override Texture2D GetEmissionTexture()
@@ -123,7 +123,7 @@ namespace TesticularTorsion
                 if (File.Exists(itemEmissionPath))
                     return Utils.LoadTextureFromDisk(itemEmissionPath);
 
-                return Utils.LoadTextureFromResources(Assembly.GetExecutingAssembly(), "BlackMagicAPI.Resources.Items.Item_Emission.png");
+                return Utils.LoadTextureFromResources(typeof(Utils).Assembly, "BlackMagicAPI.Resources.Items.Item_Emission.png");
             }
         }
         
@@ -226,10 +226,7 @@ namespace TesticularTorsion
                     // Apply blur effect and damage ticks - all run simultaneously
                     targetMovement.StartCoroutine(SubtractTesticularTorsionDebuff(debuffDuration));
                     targetMovement.StartCoroutine(TesticularTorsionDamageTicks(debuffDuration, targetMovement));
-                    // The arguments bind by position, so debuffDuration (7) becomes
-                    // fadeInDuration. The flash ramps up over 7 s, holds for 0.1 s and fades over
-                    // 2 s, peaking at alpha 0.8, which is about 9.1 s in total.
-                    targetMovement.StartCoroutine(FlashbangEffect(debuffDuration, 0.1f, 2f, 0.8f));
+                    targetMovement.StartCoroutine(FlashbangEffect(0.07f, 0.1f, 2f, 0.8f));
                     
                     // Play flash sound locally for target
                     PlayFlashSoundLocally();

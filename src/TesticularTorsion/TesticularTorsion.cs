@@ -89,15 +89,14 @@ namespace TesticularTorsion
             {
                 string pluginFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 // The spaces are stripped from Name, giving "TesticularTorsion_Main.png" in the
-                // plugin folder. Without that file, the texture embedded in the executing assembly
-                // is used.
+                // plugin folder. Without that file, the texture embedded in BlackMagicAPI is used.
                 string textureFileName = $"{Name.Replace(" ", "")}_Main.png";
                 string texturePath = Path.Combine(pluginFolder, textureFileName);
 
                 if (File.Exists(texturePath))
                     return Utils.LoadTextureFromDisk(texturePath);
 
-                return Utils.LoadTextureFromResources(Assembly.GetExecutingAssembly(), "BlackMagicAPI.Resources.Items.Item_Main.png");
+                return Utils.LoadTextureFromResources(typeof(Utils).Assembly, "BlackMagicAPI.Resources.Items.Item_Main.png");
             }
 
             public override Texture2D GetEmissionTexture()
@@ -109,7 +108,7 @@ namespace TesticularTorsion
                 if (File.Exists(emissionPath))
                     return Utils.LoadTextureFromDisk(emissionPath);
 
-                return Utils.LoadTextureFromResources(Assembly.GetExecutingAssembly(), "BlackMagicAPI.Resources.Items.Item_Emission.png");
+                return Utils.LoadTextureFromResources(typeof(Utils).Assembly, "BlackMagicAPI.Resources.Items.Item_Emission.png");
             }
 
         }
